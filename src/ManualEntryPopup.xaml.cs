@@ -1,0 +1,78 @@
+using MauiApp1.Model;
+using System.Text.RegularExpressions;
+
+namespace MauiApp1;
+
+public partial class ManualEntryPopup : ContentPage
+{
+	/// <summary>
+	/// Set only by the constructor; true means the page was opened to edit an existing device.
+	/// </summary>
+	public bool IsEditMode { get; private set; }
+	private DeviceType DeviceTypezc;
+	private string Idstr = "";
+	public event EventHandler<DeviceEventArgs> DeviceSaved;
+	public ManualEntryPopup()
+	{
+		InitializeComponent();
+	}
+	public ManualEntryPopup(bool isEditMode,MauiApp1.Model.DeviceInfo deviceInfo=null)
+	{
+		InitializeComponent();
+		IsEditMode = isEditMode;
+		// Fields are prefilled only when both edit mode is on and a device is given; otherwise the
+		// entry starts empty.
+		if (isEditMode&&deviceInfo!=null) {
+			DeviceIPEntry.Text = deviceInfo.CustomUrl;
+			Idstr = deviceInfo.Id;
+			DeviceTypezc = deviceInfo.addType;
+		}
+    }
+
+	// 保存按钮点击事件处理方法
+	private void OnSaveButtonClicked(object sender, EventArgs e)
+	{
+		// Null text becomes null here, so the empty check below also covers an untouched entry.
+		string ipAddress = DeviceIPEntry.Text?.Trim();
+
+		// 验证IP地址是否为空
+		if (string.IsNullOrWhiteSpace(ipAddress))
+		{
+			DisplayAlert(Resources.Strings.Resources.IpAddressCannotBeEmpty, Resources.Strings.Resources.IpAddressCannotBeEmpty, "OK");
+			return;
+		}
+
+		// 验证IP地址格式
+		if (!IsValidIPAddress(ipAddress))
+		{
+			DisplayAlert(Resources.Strings.Resources.InvalidIpAddressFormat, Resources.Strings.Resources.InvalidIpAddressFormat, "OK");
+			return;
+		}
+		// The untrimmed entry text is sent, not the trimmed value that was validated, and edit
+		// data is not carried over.
+		DeviceEventArgs.DeviceInfo deviceInfo = new DeviceEventArgs.DeviceInfo()
+		{
+			CustomURL = DeviceIPEntry.Text,
+			deviceType = DeviceType.ManuallyAdded
+		};
+		// Listeners run before the page is popped, while it is still on the modal stack.
+		DeviceSaved?.Invoke(this, new DeviceEventArgs(deviceInfo));
+		// 导航回上一页
+		Navigation.PopModalAsync();
+	}
+
+	// 取消按钮点击事件处理方法
+	private void OnCancelButtonClicked(object sender, EventArgs e)
+	{
+		// 导航回上一页
+		Navigation.PopModalAsync();
+	}
+
+	// IP地址验证逻辑
+	private static readonly Regex IpAddressRegex = new Regex(@"^(?:http://|https://)?(?:[0-9]{1,3}\.){3}[0-9]{1,3}$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+	private static bool IsValidIPAddress(string ipAddress)
+	{
+		return IpAddressRegex.IsMatch(ipAddress);
+	}
+}
