@@ -38,14 +38,14 @@ public partial class ManualEntryPopup : ContentPage
 		// 验证IP地址是否为空
 		if (string.IsNullOrWhiteSpace(ipAddress))
 		{
-			DisplayAlert(Resources.Strings.Resources.IpAddressCannotBeEmpty, Resources.Strings.Resources.IpAddressCannotBeEmpty, "OK");
+			DisplayAlert(MauiApp1.Resources.Strings.Resources.IpAddressCannotBeEmpty, MauiApp1.Resources.Strings.Resources.IpAddressCannotBeEmpty, "OK");
 			return;
 		}
 
 		// 验证IP地址格式
 		if (!IsValidIPAddress(ipAddress))
 		{
-			DisplayAlert(Resources.Strings.Resources.InvalidIpAddressFormat, Resources.Strings.Resources.InvalidIpAddressFormat, "OK");
+			DisplayAlert(MauiApp1.Resources.Strings.Resources.InvalidIpAddressFormat, MauiApp1.Resources.Strings.Resources.InvalidIpAddressFormat, "OK");
 			return;
 		}
 		// The untrimmed entry text is sent, not the trimmed value that was validated, and edit

@@ -53,7 +53,7 @@ namespace MauiApp1.Services
             var devices = await _database.Table<DeviceInfo>().ToListAsync(); // 仍然需要异步获取数据
             // Manual devices always come before auto-scanned ones; inside each group the most
             // recently edited come first.
-            return devices.OrderBy(d => d.addType == DeviceType.Manual ? -1 : 1) // 先排序添加类型
+            return devices.OrderBy(d => d.addType == DeviceType.ManuallyAdded ? -1 : 1) // 先排序添加类型
                   .ThenByDescending(d => d.EditTime) // 然后按修改时间倒序排序
                   .ToList(); // 将排序后的结果转换为 List
         }

@@ -1,0 +1,6 @@
+namespace MauiApp1.Common;
+
+public interface ISnowflakeIdGenerator
+{
+    long Generate();
+}
