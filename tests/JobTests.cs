@@ -1,0 +1,116 @@
+using System.Text.RegularExpressions;
+using MauiApp1.Model;
+using MauiApp1.Services;
+using Stubs;
+
+namespace MauiApp1.Tests;
+
+/// <summary>
+/// One test a job, through the Host stand-in with two CelDevice stand-ins on the loopback
+/// (run inside stubs/netns).
+/// </summary>
+public sealed class JobTests : IDisposable
+{
+    readonly CelDevice _kitchen = new("127.0.0.3", "Kitchen Amp");
+    readonly CelDevice _bedroom = new("127.0.0.4", "Bedroom DAC");
+    readonly Host _host = new(Directory.CreateTempSubdirectory().FullName);
+
+    public void Dispose()
+    {
+        _host.Dispose();
+        _kitchen.Dispose();
+        _bedroom.Dispose();
+    }
+
+    [Fact]
+    public async Task ScanListsCelDevicesByNameAfterStoredOnes()
+    {
+        await new DeviceService().AddOrUpdateDeviceAsync(new DeviceInfo { CustomName = "Stored", CustomUrl = "http://127.0.0.9", addType = DeviceType.ManuallyAdded });
+
+        var devices = WaitFor(() => Devices().Count == 3);
+
+        Assert.Equal(["Stored", "Bedroom DAC", "Kitchen Amp"], devices.Select(d => d.CustomName));
+        Assert.Equal([DeviceType.ManuallyAdded, DeviceType.AutoScanned, DeviceType.AutoScanned], devices.Select(d => d.addType));
+        Assert.Single(Regex.Matches(_host.Screen(), "chahao.png"));
+    }
+
+    [Fact]
+    public async Task AddByIpChecksTheEntryAndStoresTheDevice()
+    {
+        Tap("jiahao.png");
+        Tap("Save");
+        Assert.Equal(["ALERT IP address cannot be empty: IP address cannot be empty [OK]"], _host.Alerts);
+        Assert.IsType<ManualEntryPopup>(_host.CurrentPage);
+
+        Type("1.2.3");
+        Tap("Save");
+        Assert.Equal("ALERT Invalid IP address format: Invalid IP address format [OK]", _host.Alerts.Last());
+
+        Type("127.0.0.5");
+        Tap("Save");
+        Assert.IsType<MainPage>(_host.CurrentPage);
+        var stored = WaitFor(() => Stored().Result.Where(d => d.CustomUrl == "http://127.0.0.5").ToList(), found => found.Count == 1);
+        Assert.Equal(DeviceType.ManuallyAdded, stored[0].addType);
+        WaitFor(() => Devices().Any(d => d.Id == stored[0].Id && d.addType == DeviceType.ManuallyAdded));
+        Assert.Contains("chahao.png", _host.Screen());
+    }
+
+    [Fact]
+    public async Task DeleteRemovesAManualDevice()
+    {
+        await new DeviceService().AddOrUpdateDeviceAsync(new DeviceInfo { CustomName = "Old", CustomUrl = "http://127.0.0.9", addType = DeviceType.ManuallyAdded });
+        WaitFor(() => Devices().Any(d => d.CustomName == "Old"));
+
+        Tap("chahao.png");
+
+        WaitFor(() => !Devices().Any(d => d.CustomName == "Old"));
+        Assert.Empty(await Stored());
+    }
+
+    [Fact]
+    public void OpenShowsTheDevicePageAndBackScansAgain()
+    {
+        WaitFor(() => Devices().Count == 2);
+
+        Tap("Kitchen Amp");
+
+        var page = Assert.IsType<WebViewPage>(WaitFor(() => _host.CurrentPage, page => page is WebViewPage));
+        Assert.Same(page, ((NavigationPage)_host.Window.Page!).CurrentPage);
+        Assert.Matches(@"web http://127\.0\.0\.3\?t=\d+ 200 ""Kitchen Amp""", _host.Screen());
+
+        using var den = new CelDevice("127.0.0.6", "Den Player");
+        Tap("back.png");
+
+        WaitFor(() => _host.CurrentPage, page => page is MainPage);
+        WaitFor(() => Devices().Any(d => d.CustomName == "Den Player"));
+    }
+
+    List<DeviceInfo> Devices() => _host.Invoke(() => ((MainPage)((NavigationPage)_host.Window.Page!).RootPage).DeviceList.ToList());
+
+    static Task<List<DeviceInfo>> Stored() => new DeviceService().GetAllDevicesAsync();
+
+    // Taps the first target on the screen whose line, or card, holds the text.
+    void Tap(string text)
+    {
+        var screen = _host.Screen();
+        var at = screen.IndexOf(text);
+        Assert.True(at >= 0, screen);
+        _host.Run($"tap {Regex.Matches(screen[..at], @"\[(\d+)\]").Last().Groups[1].Value}");
+    }
+
+    void Type(string text) => _host.Run($"type {Regex.Match(_host.Screen(), @"\[(\d+)\] entry").Groups[1].Value} {text}");
+
+    static T WaitFor<T>(Func<T> read, Func<T, bool> done)
+    {
+        var end = DateTime.Now.AddSeconds(30);
+        while (true)
+        {
+            var value = read();
+            if (done(value)) return value;
+            Assert.True(DateTime.Now < end, "timed out");
+            Thread.Sleep(100);
+        }
+    }
+
+    List<DeviceInfo> WaitFor(Func<bool> done) => WaitFor(Devices, _ => done());
+}
