@@ -462,18 +462,20 @@ namespace MauiApp1
         private async void OnDeviceSaved(object sender, DeviceEventArgs e)
         {
 
+            // The entry may carry its own http:// or https://; a bare address gets http://.
+            var url = e.Device.CustomURL.Contains("://") ? e.Device.CustomURL : "http://" + e.Device.CustomURL;
             var newDevice = new DeviceInfo
             {
 
                 CustomInfo = e.Device.CustomInfo,
-                CustomName = await ReadTxtFromUrl("http://" + e.Device.CustomURL + "/deviceinfo"),
-                CustomUrl = "http://" + e.Device.CustomURL,
+                CustomName = await ReadTxtFromUrl(url + "/deviceinfo"),
+                CustomUrl = url,
                 USN = "",
                 DeviceType = "Music Server",
-                Location = "http://" + e.Device.CustomURL + "/device.html",
-                VendorName = "http://" + e.Device.CustomURL + "/static/images/vendor_name.png",
-                VendorLogo = "http://" + e.Device.CustomURL + "/static/images/vendor_logo.png",
-                DeviceLogo = "http://" + e.Device.CustomURL + "/static/images/device.png",
+                Location = url + "/device.html",
+                VendorName = url + "/static/images/vendor_name.png",
+                VendorLogo = url + "/static/images/vendor_logo.png",
+                DeviceLogo = url + "/static/images/device.png",
                 addType = DeviceType.ManuallyAdded // 手动添加的设备
             };
 
@@ -528,8 +530,6 @@ namespace MauiApp1
             try
             {
                 _isScanning = true;
-                var devices = await _deviceService.GetAllDevicesAsync();
-                var manualDevices = devices.Where(d => d.addType == DeviceType.ManuallyAdded).ToList();
                 List<DeviceInfo> currentScanResults = new List<DeviceInfo>();
                 // Scan window is 2 seconds; the socket is closed when it ends, so replies arriving
                 // later are lost.
@@ -541,6 +541,9 @@ namespace MauiApp1
                 if (_cancellationTokenSource?.Token.IsCancellationRequested == true)
                     return;
 
+                // Stored devices are read after the window, so adds and deletes made during it show.
+                var devices = await _deviceService.GetAllDevicesAsync();
+                var manualDevices = devices.Where(d => d.addType == DeviceType.ManuallyAdded).ToList();
 
                 var newDeviceList = new List<DeviceInfo>();
 

@@ -30,7 +30,7 @@ public partial class ManualEntryPopup : ContentPage
     }
 
 	// 保存按钮点击事件处理方法
-	private void OnSaveButtonClicked(object sender, EventArgs e)
+	private async void OnSaveButtonClicked(object sender, EventArgs e)
 	{
 		// Null text becomes null here, so the empty check below also covers an untouched entry.
 		string ipAddress = DeviceIPEntry.Text?.Trim();
@@ -48,17 +48,16 @@ public partial class ManualEntryPopup : ContentPage
 			DisplayAlert(MauiApp1.Resources.Strings.Resources.InvalidIpAddressFormat, MauiApp1.Resources.Strings.Resources.InvalidIpAddressFormat, "OK");
 			return;
 		}
-		// The untrimmed entry text is sent, not the trimmed value that was validated, and edit
-		// data is not carried over.
+		// The trimmed value that was validated is sent; edit data is not carried over.
 		DeviceEventArgs.DeviceInfo deviceInfo = new DeviceEventArgs.DeviceInfo()
 		{
-			CustomURL = DeviceIPEntry.Text,
+			CustomURL = ipAddress,
 			deviceType = DeviceType.ManuallyAdded
 		};
-		// Listeners run before the page is popped, while it is still on the modal stack.
-		DeviceSaved?.Invoke(this, new DeviceEventArgs(deviceInfo));
 		// 导航回上一页
-		Navigation.PopModalAsync();
+		await Navigation.PopModalAsync();
+		// Listeners run once the page has popped, after the page below has appeared again.
+		DeviceSaved?.Invoke(this, new DeviceEventArgs(deviceInfo));
 	}
 
 	// 取消按钮点击事件处理方法

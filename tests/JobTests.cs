@@ -35,8 +35,9 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
-    public async Task AddByIpChecksTheEntryAndStoresTheDevice()
+    public void AddByIpChecksTheEntryAndStoresTheDevice()
     {
+        using var box = new CelDevice("127.0.0.5", "Manual Box");
         Tap("jiahao.png");
         Tap("Save");
         Assert.Equal(["ALERT IP address cannot be empty: IP address cannot be empty [OK]"], _host.Alerts);
@@ -46,25 +47,41 @@ public sealed class JobTests : IDisposable
         Tap("Save");
         Assert.Equal("ALERT Invalid IP address format: Invalid IP address format [OK]", _host.Alerts.Last());
 
-        Type("127.0.0.5");
+        Type(" 127.0.0.5 ");
         Tap("Save");
         Assert.IsType<MainPage>(_host.CurrentPage);
-        var stored = WaitFor(() => Stored().Result.Where(d => d.CustomUrl == "http://127.0.0.5").ToList(), found => found.Count == 1);
-        Assert.Equal(DeviceType.ManuallyAdded, stored[0].addType);
-        WaitFor(() => Devices().Any(d => d.Id == stored[0].Id && d.addType == DeviceType.ManuallyAdded));
+        var stored = Assert.Single(WaitFor(StoredBox, found => found.Count > 0));
+        Assert.Equal(("Manual Box", DeviceType.ManuallyAdded), (stored.CustomName, stored.addType));
+        WaitFor(() => Devices().Any(d => d.Id == stored.Id && d.CustomName == "Manual Box"));
         Assert.Contains("chahao.png", _host.Screen());
+
+        // Adding it again, with a scheme, updates the same row.
+        Tap("jiahao.png");
+        Type("http://127.0.0.5");
+        Tap("Save");
+        var again = Assert.Single(WaitFor(StoredBox, found => found.Count != 1 || found[0].EditTime > stored.EditTime));
+        Assert.Equal(stored.Id, again.Id);
     }
 
     [Fact]
-    public async Task DeleteRemovesAManualDevice()
+    public async Task DeleteRemovesAManualDeviceForGood()
     {
         await new DeviceService().AddOrUpdateDeviceAsync(new DeviceInfo { CustomName = "Old", CustomUrl = "http://127.0.0.9", addType = DeviceType.ManuallyAdded });
         WaitFor(() => Devices().Any(d => d.CustomName == "Old"));
+        // The next scan's 2 s window starts 3 to 5 s after the list was updated: delete inside it.
+        Thread.Sleep(4500);
 
         Tap("chahao.png");
 
         WaitFor(() => !Devices().Any(d => d.CustomName == "Old"));
         Assert.Empty(await Stored());
+        for (int scan = 0; scan < 2; scan++)
+        {
+            // Each scan lists new objects for the devices it found.
+            var kitchen = WaitFor(Devices, list => list.Any(d => d.CustomName == "Kitchen Amp")).First(d => d.CustomName == "Kitchen Amp");
+            var next = WaitFor(Devices, list => list.Any(d => d.CustomName == "Kitchen Amp") && !list.Contains(kitchen));
+            Assert.DoesNotContain(next, d => d.CustomName == "Old");
+        }
     }
 
     [Fact]
@@ -88,6 +105,8 @@ public sealed class JobTests : IDisposable
     List<DeviceInfo> Devices() => _host.Invoke(() => ((MainPage)((NavigationPage)_host.Window.Page!).RootPage).DeviceList.ToList());
 
     static Task<List<DeviceInfo>> Stored() => new DeviceService().GetAllDevicesAsync();
+
+    static List<DeviceInfo> StoredBox() => Stored().Result.Where(d => d.CustomUrl == "http://127.0.0.5").ToList();
 
     // Taps the first target on the screen whose line, or card, holds the text.
     void Tap(string text)

@@ -77,10 +77,13 @@ namespace MauiApp1.Services
             await Init();
             if (_database == null) throw new InvalidOperationException("Database not initialized");
     
-            // Existence is decided by CustomUrl, not Id, so an update only reaches a stored row
-            // when the passed object's Id matches it.
+            // Existence is decided by CustomUrl, not Id; an update takes over the stored row's Id
+            // and CreateTime.
             if (await DeviceExistsAsync(deviceInfo.CustomUrl))
             {
+                var stored = await _database.Table<DeviceInfo>().Where(d => d.CustomUrl == deviceInfo.CustomUrl).FirstAsync();
+                deviceInfo.Id = stored.Id;
+                deviceInfo.CreateTime = stored.CreateTime;
                 // 设备已存在，更新EditTime和其他必要的字段
                 deviceInfo.EditTime = DateTime.UtcNow;
                 await UpdateDeviceAsync(deviceInfo);
