@@ -13,11 +13,10 @@ using Microsoft.Maui.Storage;
 
 namespace Stubs;
 
-public sealed class Host : IDisposable, IDispatcher, IDispatcherProvider, IFileSystem, IKeyedServiceProvider
+public sealed class Host : IDisposable, IDispatcher, IDispatcherProvider, IKeyedServiceProvider
 {
     readonly BlockingCollection<Action> _queue = new();
     readonly Thread _uiThread;
-    readonly string _folder;
     readonly IServiceProvider _appServices;
     readonly IMauiContext _context;
     readonly List<Element> _targets = new();
@@ -28,12 +27,10 @@ public sealed class Host : IDisposable, IDispatcher, IDispatcherProvider, IFileS
 
     public Host(string folder)
     {
-        _folder = folder;
+        AppDataFolder.Use(folder);
         _uiThread = new Thread(RunQueue) { IsBackground = true, Name = "UI" };
         _uiThread.Start();
         DispatcherProvider.SetCurrent(this);
-        // FileSystem.SetCurrent is internal; this is the one place it is called by reflection.
-        typeof(FileSystem).GetMethod("SetCurrent", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [this]);
         var app = MauiProgram.CreateMauiApp();
         _appServices = app.Services;
         _context = new MauiContext(this);
@@ -217,12 +214,6 @@ public sealed class Host : IDisposable, IDispatcher, IDispatcherProvider, IFileS
     }
     public IDispatcherTimer CreateTimer() => throw new NotSupportedException();
 
-    // The app data and cache folder.
-    public string CacheDirectory => _folder;
-    public string AppDataDirectory => _folder;
-    public Task<Stream> OpenAppPackageFileAsync(string filename) => throw new FileNotFoundException(filename);
-    public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(false);
-
     // The app's services, and the alert hook the window's AlertManager asks for.
     public object? GetService(Type serviceType) => _appServices.GetService(serviceType);
     public object? GetKeyedService(Type serviceType, object? serviceKey) =>
@@ -270,4 +261,17 @@ public sealed class Host : IDisposable, IDispatcher, IDispatcherProvider, IFileS
             Console.Write(host.Screen());
         }
     }
+}
+
+/// <summary>The app data and cache folder, as the platform's file system gives them.</summary>
+public sealed class AppDataFolder(string folder) : IFileSystem
+{
+    public static void Use(string folder) =>
+        // FileSystem.SetCurrent is internal; this is the one place it is called by reflection.
+        typeof(FileSystem).GetMethod("SetCurrent", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [new AppDataFolder(folder)]);
+
+    public string CacheDirectory => folder;
+    public string AppDataDirectory => folder;
+    public Task<Stream> OpenAppPackageFileAsync(string filename) => throw new FileNotFoundException(filename);
+    public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(false);
 }
