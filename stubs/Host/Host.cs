@@ -255,7 +255,14 @@ public sealed class Host : IDisposable, IDispatcher, IDispatcherProvider, IKeyed
         string? command;
         while ((command = Console.ReadLine()) != null && command != "quit")
         {
-            if (command != "show") host.Run(command);
+            try
+            {
+                if (command != "show") host.Run(command);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine($"error: {e.Message}");
+            }
             // Lets the page's own work after a tap settle before the screen is printed.
             Thread.Sleep(1000);
             Console.Write(host.Screen());
