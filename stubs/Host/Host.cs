@@ -107,7 +107,8 @@ public sealed class Host : IDisposable, IDispatcher, IDispatcherProvider, IKeyed
                 text.Append($"  image {Describe(image.Source)}\n");
                 return;
             case WebView webView:
-                text.Append($"  web {(webView.Source as UrlWebViewSource)?.Url} {Fetch((webView.Source as UrlWebViewSource)?.Url)}\n");
+                var url = (webView.Source as UrlWebViewSource)?.Url;
+                text.Append($"  web {url} {Fetch(url)}\n");
                 return;
             case CollectionView list:
                 // One view per item from the ItemTemplate, as the platform's list builds them.
