@@ -131,8 +131,9 @@ namespace MauiApp1
                 var random = new Random();
                 _timer?.Dispose();
                 // First rescan fires after a random 3000–4999 ms delay; Random.Next's upper bound
-                // is exclusive.
-                _timer = new System.Threading.Timer(async _ => await BeginScanDevices(), null, TimeSpan.FromMilliseconds(random.Next(3000, 5000)),
+                // is exclusive. Each tick scans on the main thread, where OnDisappearing and a tap
+                // dispose and clear the timer and token source, so a scan never sees them half gone.
+                _timer = new System.Threading.Timer(_ => MainThread.BeginInvokeOnMainThread(async () => await BeginScanDevices()), null, TimeSpan.FromMilliseconds(random.Next(3000, 5000)),
               Timeout.InfiniteTimeSpan);
 
 

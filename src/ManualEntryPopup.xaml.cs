@@ -68,7 +68,7 @@ public partial class ManualEntryPopup : ContentPage
 	}
 
 	// IP地址验证逻辑
-	private static readonly Regex IpAddressRegex = new Regex(@"^(?:http://|https://)?(?:[0-9]{1,3}\.){3}[0-9]{1,3}$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+	private static readonly Regex IpAddressRegex = new Regex(@"^(?:http://|https://)?(?:(?:25[0-5]|2[0-4][0-9]|[01]?[0-9]?[0-9])\.){3}(?:25[0-5]|2[0-4][0-9]|[01]?[0-9]?[0-9])$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
 	private static bool IsValidIPAddress(string ipAddress)
 	{

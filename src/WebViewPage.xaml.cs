@@ -7,14 +7,14 @@ public partial class WebViewPage : ContentPage
 {
     /// <summary>
     /// Appends the current tick count as a "t" query parameter so each open requests a fresh page
-    /// instead of a cached one; a url that already has a query string gets a second "?".
+    /// instead of a cached one; a url that already has a query string gets it as one more parameter.
     /// </summary>
     public WebViewPage(string url)
     {
         InitializeComponent();
 
         // 使用 webView 显示网页
-        webView.Source = new UrlWebViewSource { Url = $"{url}?t={DateTime.Now.Ticks}" };
+        webView.Source = new UrlWebViewSource { Url = $"{url}{(url.Contains('?') ? "&" : "?")}t={DateTime.Now.Ticks}" };
     }
     // 重载 OnAppearing 方法
     protected override void OnAppearing()

@@ -118,6 +118,10 @@ public class RuleTests
         Assert.Contains("unobserved fault", File.ReadAllText(Path.Combine(_folder, "crash.log")));
     }
 
+    // Inside stubs/netns no network but loopback is up.
+    [Fact]
+    public void InitialPingFailsWithLoopbackAlone() => Assert.False(pingfun.PerformInitialPing());
+
     static string LoadedUrl(string url) =>
         ((UrlWebViewSource)new MinimalWebViewPage(url).FindByName<WebView>("webView").Source).Url;
 

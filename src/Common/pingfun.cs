@@ -56,9 +56,9 @@ namespace MauiApp1.Common
             var host = Dns.GetHostEntry(Dns.GetHostName());
             foreach (var ip in host.AddressList)
             {
-                // Returns the first IPv4 address only; IPv6 entries are skipped and none yields
-                // "".
-                if (ip.AddressFamily == AddressFamily.InterNetwork)
+                // Returns the first IPv4 address that is not loopback; IPv6 entries are skipped and
+                // none yields "".
+                if (ip.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(ip))
                 {
                     return ip.ToString();
                 }

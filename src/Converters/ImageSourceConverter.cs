@@ -29,8 +29,8 @@ namespace MauiApp1.Converters
                    int rnd = new Random().Next(10000);
                     // Timestamp plus random number make each URL distinct, e.g.
                     // "...png?t=20240101120000&rnd=4821", so images are refetched each time; a URL
-                    // with a query already gets a second "?".
-                    var imageUrl = new Uri($"{urlPath}?t={DateTime.Now:yyyyMMddHHmmss}&rnd={rnd}");
+                    // with a query already gets them after "&".
+                    var imageUrl = new Uri($"{urlPath}{(urlPath.Contains('?') ? "&" : "?")}t={DateTime.Now:yyyyMMddHHmmss}&rnd={rnd}");
                     return ImageSource.FromUri(imageUrl); // 若是URL则加上时间戳和随机数后加载
                 }
                 else

@@ -33,8 +33,10 @@ namespace MauiApp1.Services
             // Guards against reopening when the flag was not set but a connection already exists.
             if (_database != null) return;
 
-            _database = new SQLiteAsyncConnection(Constants.DatabasePath, Constants.Flags);
-            await _database.CreateTableAsync<DeviceInfo>();
+            // Set only once the table exists, so a concurrent first call does not query before it.
+            var database = new SQLiteAsyncConnection(Constants.DatabasePath, Constants.Flags);
+            await database.CreateTableAsync<DeviceInfo>();
+            _database = database;
             _isInitialized = true;
         }
 
