@@ -66,19 +66,19 @@ namespace MauiApp1.Model
             CreateTime = DateTime.Now;
             EditTime = DateTime.Now;
         }
-        private string GetIp(string cusip)
+        private string GetIp(string customUrl)
         {
             try
             {
                 string pattern = @"\b(?:[0-9]{1,3}\.){3}[0-9]{1,3}\b";
                 string ipv4_address = "";
 
-                var match = Regex.Match(cusip, pattern);
+                var match = Regex.Match(customUrl, pattern);
                 if (match.Success)
                 {
                     ipv4_address = match.Value;
                 }
-                return ipv4_address?.ToString();
+                return ipv4_address;
             }
             catch (Exception ex)
             {

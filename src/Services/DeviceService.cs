@@ -1,5 +1,4 @@
 using MauiApp1.Common;
-using MauiApp1.Common;
 using MauiApp1.Model;
 using SQLite;
 
