@@ -9,7 +9,7 @@ public partial class ManualEntryPopup : ContentPage
 	/// Set only by the constructor; true means the page was opened to edit an existing device.
 	/// </summary>
 	public bool IsEditMode { get; private set; }
-	private DeviceType DeviceTypezc;
+	private DeviceType EditDeviceType;
 	private string Idstr = "";
 	public event EventHandler<DeviceEventArgs> DeviceSaved;
 	public ManualEntryPopup()
@@ -25,7 +25,7 @@ public partial class ManualEntryPopup : ContentPage
 		if (isEditMode&&deviceInfo!=null) {
 			DeviceIPEntry.Text = deviceInfo.CustomUrl;
 			Idstr = deviceInfo.Id;
-			DeviceTypezc = deviceInfo.addType;
+			EditDeviceType = deviceInfo.addType;
 		}
     }
 
