@@ -207,7 +207,7 @@ namespace MauiApp1
 
                 // 构建type_2搜索请求
                 string ssdpRequest = "M-SEARCH * HTTP/1.1\r\n" +
-                                  "X-Custom-Key:CelDevice\r\n" +
+                                  $"{FILTER_KEY}:{FILTER_VALUE}\r\n" +
                                   $"HOST: {MCAST_GRP}:{MCAST_PORT}\r\n" +
                                   "MAN: \"ssdp:discover\"\r\n" +
                                   "MX: 10\r\n" +
@@ -346,7 +346,7 @@ namespace MauiApp1
                 // 构建type_2搜索请求
 
                 string ssdpRequest = "M-SEARCH * HTTP/1.1\r\n" +
-                                  "X-Custom-Key:CelDevice\r\n" +
+                                  $"{FILTER_KEY}:{FILTER_VALUE}\r\n" +
                                   $"HOST: {MCAST_GRP}:{MCAST_PORT}\r\n" +
                                   "MAN: \"ssdp:discover\"\r\n" +
                                   "MX: 10\r\n" +
